@@ -731,7 +731,7 @@ namespace FTPClientSetup
                         {
                             LogMessage("Service found: " + scTemp.DisplayName);
 
-                            HostName = "localhost\\" + _serviceName;
+                            HostName = "localhost\\tracsstd";
 
                             return true;
                         }
@@ -1206,7 +1206,7 @@ namespace FTPClientSetup
             string GetEntryPath(string _name)
             {
                 string basePath = Path.GetFullPath(OutputDirectory);
-                if (!basePath.EndsWith("\\")) basePath += "\\";
+                if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString())) basePath += Path.DirectorySeparatorChar;
                 string fullPath = Path.GetFullPath(Path.Combine(basePath, _name));
                 if (!fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("entry path outside output directory: " + _name);
@@ -1306,6 +1306,8 @@ namespace FTPClientSetup
 
                         Header.SyncValues(Config.PrevBATHeader);
                     }
+
+                    if (Params.MultiInstance) Header.Values["MultiInstance"] = "true";
 
 
                     Header.Values.Add("AuthToken", Auth.AuthToken);
@@ -1590,6 +1592,7 @@ namespace FTPClientSetup
 
 
                     Config = new ConfigClass();
+                    Config.SetupAddon = Params.InstallAddon;
 
                     if (Params.UseLicense != null)
                     {

@@ -1,0 +1,1 @@
+sqlcmd -S "%Instance%" -E -Q "DBCC CHECKDB" > result.txt
