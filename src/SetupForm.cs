@@ -37,19 +37,19 @@ namespace FTPClientSetup
 
         public void AppendLine(string _line)
         {
-            BeginInvoke((MethodInvoker)delegate { LogBox.AppendText(_line + Environment.NewLine); });
+            Invoke((MethodInvoker)delegate { LogBox.AppendText(_line + Environment.NewLine); });
         }
 
 
         public void ShowStep(string _message)
         {
-            BeginInvoke((MethodInvoker)delegate { StepLabel.Text = _message; });
+            Invoke((MethodInvoker)delegate { StepLabel.Text = _message; });
         }
 
 
         public void ShowFinish(bool _success)
         {
-            BeginInvoke((MethodInvoker)delegate { StepLabel.Text = _success ? "setup finished successfully" : "setup failed"; });
+            Invoke((MethodInvoker)delegate { StepLabel.Text = _success ? "setup finished successfully" : "setup failed"; });
         }
     }
 }
