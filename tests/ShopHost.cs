@@ -18,7 +18,8 @@ namespace FTPClientSetup.Tests
     public class ShopHost : IDisposable
     {
         public static readonly string Root = FindRoot();
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "ftpclientsetup-" + Guid.NewGuid().ToString("N"));
+        // no "86" in the name: the program takes any Program Files path holding it for a 64-bit host
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "ftpclientsetup-" + Guid.NewGuid().ToString("N").Replace('8', 'x'));
         public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
         readonly List<RegistryKey> createdIn = new List<RegistryKey>();
         readonly List<string> created = new List<string>();
