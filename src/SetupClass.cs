@@ -395,7 +395,7 @@ namespace FTPClientSetup
                 }
                 catch
                 {
-                    url = "http://datacenter.example/de/gateway.aspx?cn=" + Environment.MachineName + (ShopLicense == Guid.Empty ? "" : "&lic=" + ShopLicense.ToString().ToUpper()) + (Token == Guid.Empty ? "" : "&token=" + Token.ToString().ToUpper()) + (Params.WelcomeCode == null ? "" : "&wc=" + Params.WelcomeCode);
+                    url = "https://datacenter.example/de/gateway.aspx?cn=" + Environment.MachineName + (ShopLicense == Guid.Empty ? "" : "&lic=" + ShopLicense.ToString().ToUpper()) + (Token == Guid.Empty ? "" : "&token=" + Token.ToString().ToUpper()) + (Params.WelcomeCode == null ? "" : "&wc=" + Params.WelcomeCode);
                     
                     auth = wc.DownloadString(url);
                     LocalDataCenter = true;
@@ -435,7 +435,7 @@ namespace FTPClientSetup
                         LogMessage("Log Backup " + LogBackup);
 
                     }
-                    catch (Exception ex) { LogError("auth response parse error " + (auth == null || auth.Length == 0 ? "empty" : auth)); LogErrorEx(ex); }
+                    catch (Exception ex) { Success = false; LogError("auth response parse error " + (auth == null || auth.Length == 0 ? "empty" : auth)); LogErrorEx(ex); }
                 }
                 else {
                     LogError("no token back, or wrong token: " + (auth == null || auth.Length == 0 ? "empty" : auth)); 
@@ -475,7 +475,7 @@ namespace FTPClientSetup
             public string DatabaseName = null;
 
 
-            public static string DownloadSMSScriptPath = "http://download.example/SMSScripts/";
+            public static string DownloadSMSScriptPath = "https://download.example/SMSScripts/";
 
 
             public static string[] Files = null;
@@ -485,7 +485,7 @@ namespace FTPClientSetup
             {
                 if (Auth.LocalDataCenter)
                 {
-                    DownloadSMSScriptPath = "http://datacenter.example/dw/SMSScripts/";
+                    DownloadSMSScriptPath = "https://datacenter.example/dw/SMSScripts/";
                 }
 
 
@@ -673,6 +673,7 @@ namespace FTPClientSetup
                         {
                             Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.Users.OpenSubKey(key + "\\Software\\Progressive Automotive Systems\\R.O. Writer", true);
                             string path = k.GetValue("DataPath") + "\\" + k.GetValue("DataFile");
+                            k.Close();
                             FileInfo f = new FileInfo(path);
                             if (f.Length > largestFile)
                             {
@@ -1145,10 +1146,12 @@ namespace FTPClientSetup
                 p.StartInfo.RedirectStandardOutput = true;
                 p.Start();
 
-                string output = p.StandardError.ReadToEnd();
+                System.Threading.Tasks.Task<string> error = p.StandardError.ReadToEndAsync();
+                string standardOutput = p.StandardOutput.ReadToEnd();
+                string output = error.Result;
                 if (output != null && output.Length > 0) LogError(output);
 
-                output = p.StandardOutput.ReadToEnd();
+                output = standardOutput;
                 if (output != null && output.Length > 0) LogMessage(output);
 
                 p.WaitForExit();
@@ -1254,10 +1257,10 @@ namespace FTPClientSetup
                 {
                     LogMessage("downloading setup files");
 
-                    string root = "http://download.example/";
+                    string root = "https://download.example/";
                     if (Auth.LocalDataCenter)
                     {
-                        root = "http://datacenter.example/dw/";
+                        root = "https://datacenter.example/dw/";
                     }
 
                     string clientPath = root + "ClientSetup/";
@@ -1507,6 +1510,7 @@ namespace FTPClientSetup
 
                     LogMessage("running admin.bat");
                     RunApp(OutputDirectory + "admin.bat", null);
+                    File.Delete(OutputDirectory + "admin.bat");
 
                     LogMessage("deleting old default tasks");
                     RunApp("schtasks", "/delete /tn ElrevikDataSync /f");

@@ -1,14 +1,14 @@
 #!/usr/bin/env python3
 """Stand-in for the shop sign-in/provisioning gateway and the download server, reached as an HTTP proxy.
 
-Plain http arrives as an absolute URL in the request line; https arrives as CONNECT gateway.example:443 and is
-answered with TLS, with a certificate for gateway.example that openssl makes when the server first starts.
+Plain http arrives as an absolute URL in the request line; https arrives as CONNECT host:443 and is answered with
+TLS, with a certificate for the three hosts below that openssl makes when the server first starts.
   gateway:  /de/gateway.aspx?lic=|token=|wc= on gateway.example and datacenter.example, answered from shops.tsv
             (six lines: token, FTP host, shop id, target SMS, FTP user, log-backup flag; empty for an unknown shop)
-  download: http://download.example/... and http://datacenter.example/dw/..., served from download/;
+  download: https://download.example/... and https://datacenter.example/dw/..., served from download/;
             ClientSetup/NAME.zip is packed when asked from the folder download/ClientSetup/NAME/
             (per file: int32 name length, name, int32 data length, data; gzip-compressed but for data.zip)
-Usage: server.py --port N --state DIR [--refuse-connect]  (the switch refuses CONNECT: no https gateway)
+Usage: server.py --port N --state DIR [--refuse-connect]  (the switch refuses CONNECT to gateway.example)
 """
 import argparse
 import gzip
@@ -53,7 +53,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
     tunnel_host = None
 
     def do_CONNECT(self):
-        if self.server.refuse_connect:
+        if self.server.refuse_connect and self.path.startswith("gateway.example:"):
             self.send_error(502, "CONNECT refused")
             return
         self.send_response(200, "Connection established")
@@ -99,10 +99,10 @@ def main():
     args = parser.parse_args()
 
     os.makedirs(args.state, exist_ok=True)
-    cert, key = os.path.join(args.state, "gateway.pem"), os.path.join(args.state, "gateway.key")
+    cert, key = os.path.join(args.state, "hosts.pem"), os.path.join(args.state, "hosts.key")
     if not os.path.exists(cert):
-        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-subj", "/CN=gateway.example", "-addext", "subjectAltName=DNS:gateway.example",
+        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=stubs",
+                        "-addext", "subjectAltName=DNS:gateway.example,DNS:download.example,DNS:datacenter.example",
                         "-keyout", key, "-out", cert], check=True, capture_output=True)
 
     server = http.server.ThreadingHTTPServer(("127.0.0.1", args.port), Handler)

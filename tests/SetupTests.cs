@@ -32,6 +32,8 @@ namespace FTPClientSetup.Tests
         {
             using (ShopHost host = MKeyHost())
             {
+                string serverLog = Path.Combine(ShopHost.Root, "stubs", ".run", "server-8780.log");
+                long seen = File.Exists(serverLog) ? new FileInfo(serverLog).Length : 0;
                 RunResult run = host.Run("cn", "lic=MKEY2024", host.Dir);
                 string output = host.Folder + "\\WindowsTask\\";
 
@@ -53,6 +55,9 @@ namespace FTPClientSetup.Tests
                 Assert.Contains("sqlcmd -S localhost\\MPACTSQL -Q alter database [mkey] set recovery simple;", commands);
                 Assert.Contains("net user /add ElrevikTsk " + MKeyToken.Substring(0, 12), host.Output("admin.bat"));
                 Assert.Contains("ERROR: Task can not be created", run.Log);
+                string requests = File.ReadAllText(serverLog).Substring((int)seen);
+                Assert.Contains("CONNECT download.example:443", requests);
+                Assert.DoesNotContain("GET http://", requests);
             }
         }
 
@@ -71,9 +76,12 @@ namespace FTPClientSetup.Tests
                 Assert.Contains("DATACENTER location detected", run.Log);
                 Assert.Contains("SET FTPPath=FTP1" + Environment.NewLine, host.Output("BackupTask.bat"));
                 string requests = File.ReadAllText(serverLog).Substring((int)seen);
-                Assert.Contains("GET http://datacenter.example/dw/SMSScripts/MKey_full.sql.txt", requests);
-                Assert.Contains("GET http://datacenter.example/dw/ClientSetup/data.zip", requests);
+                Assert.Contains("CONNECT datacenter.example:443", requests);
+                Assert.Contains("GET /de/gateway.aspx?", requests);
+                Assert.Contains("GET /dw/SMSScripts/MKey_full.sql.txt", requests);
+                Assert.Contains("GET /dw/ClientSetup/data.zip", requests);
                 Assert.DoesNotContain("download.example", requests);
+                Assert.DoesNotContain("GET http://", requests);
             }
         }
 
