@@ -101,7 +101,9 @@ def main():
     os.makedirs(args.state, exist_ok=True)
     cert, key = os.path.join(args.state, "hosts.pem"), os.path.join(args.state, "hosts.key")
     if not os.path.exists(cert):
-        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=stubs",
+        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
+                        # a new name each time: cert-sync files a certificate by its name and drops one it replaces
+                        "-subj", "/CN=stubs " + os.urandom(4).hex(),
                         "-addext", "subjectAltName=DNS:gateway.example,DNS:download.example,DNS:datacenter.example",
                         "-keyout", key, "-out", cert], check=True, capture_output=True)
 
