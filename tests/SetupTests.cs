@@ -32,8 +32,6 @@ namespace FTPClientSetup.Tests
         {
             using (ShopHost host = MKeyHost())
             {
-                string serverLog = Path.Combine(ShopHost.Root, "stubs", ".run", "server-8780.log");
-                long seen = File.Exists(serverLog) ? new FileInfo(serverLog).Length : 0;
                 RunResult run = host.Run("cn", "lic=MKEY2024", host.Dir);
                 string output = host.Folder + "\\WindowsTask\\";
 
@@ -55,9 +53,8 @@ namespace FTPClientSetup.Tests
                 Assert.Contains("sqlcmd -S localhost\\MPACTSQL -Q alter database [mkey] set recovery simple;", commands);
                 Assert.Contains("net user /add ElrevikTsk " + MKeyToken.Substring(0, 12), host.Output("admin.bat"));
                 Assert.Contains("ERROR: Task can not be created", run.Log);
-                string requests = File.ReadAllText(serverLog).Substring((int)seen);
-                Assert.Contains("CONNECT download.example:443", requests);
-                Assert.DoesNotContain("GET http://", requests);
+                Assert.Contains("CONNECT download.example:443", run.Requests);
+                Assert.DoesNotContain("GET http://", run.Requests);
             }
         }
 
@@ -68,20 +65,16 @@ namespace FTPClientSetup.Tests
             {
                 host.Env["STUB_PORT"] = "8781";
                 host.Env["STUB_REFUSE_CONNECT"] = "1";
-                string serverLog = Path.Combine(ShopHost.Root, "stubs", ".run", "server-8781.log");
-                long seen = File.Exists(serverLog) ? new FileInfo(serverLog).Length : 0;
-
                 RunResult run = host.Run("cn", "lic=MKEY2024", host.Dir);
 
                 Assert.Contains("DATACENTER location detected", run.Log);
                 Assert.Contains("SET FTPPath=FTP1" + Environment.NewLine, host.Output("BackupTask.bat"));
-                string requests = File.ReadAllText(serverLog).Substring((int)seen);
-                Assert.Contains("CONNECT datacenter.example:443", requests);
-                Assert.Contains("GET /de/gateway.aspx?", requests);
-                Assert.Contains("GET /dw/SMSScripts/MKey_full.sql.txt", requests);
-                Assert.Contains("GET /dw/ClientSetup/data.zip", requests);
-                Assert.DoesNotContain("download.example", requests);
-                Assert.DoesNotContain("GET http://", requests);
+                Assert.Contains("CONNECT datacenter.example:443", run.Requests);
+                Assert.Contains("GET /de/gateway.aspx?", run.Requests);
+                Assert.Contains("GET /dw/SMSScripts/MKey_full.sql.txt", run.Requests);
+                Assert.Contains("GET /dw/ClientSetup/data.zip", run.Requests);
+                Assert.DoesNotContain("download.example", run.Requests);
+                Assert.DoesNotContain("GET http://", run.Requests);
             }
         }
 

@@ -61,11 +61,14 @@ namespace FTPClientSetup.Tests
                 else start.EnvironmentVariables[pair.Key] = pair.Value;
             }
 
+            string port;
+            string serverLog = Path.Combine(Root, "stubs", ".run", "server-" + (Env.TryGetValue("STUB_PORT", out port) ? port : "8780") + ".log");
+            long seen = File.Exists(serverLog) ? new FileInfo(serverLog).Length : 0;
             using (Process p = Process.Start(start))
             {
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                return new RunResult { ExitCode = p.ExitCode, Log = output };
+                return new RunResult { ExitCode = p.ExitCode, Log = output, Requests = File.ReadAllText(serverLog).Substring((int)seen) };
             }
         }
 
@@ -105,5 +108,7 @@ namespace FTPClientSetup.Tests
     {
         public int ExitCode;
         public string Log;
+        /// <summary>the stand-in server's request log lines written during the run</summary>
+        public string Requests;
     }
 }
