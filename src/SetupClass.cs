@@ -582,19 +582,19 @@ namespace FTPClientSetup
                 if (File.Exists(confPath))
                 {
                     LogMessage("custom config file found " + confPath);
-                    string[] totals = File.ReadAllLines(confPath);
-                    for (int i = 0; i < totals.Length; i++)
+                    string[] lines = File.ReadAllLines(confPath);
+                    for (int i = 0; i < lines.Length; i++)
                     {
-                        if (totals[i].StartsWith("HostName"))
+                        if (lines[i].StartsWith("HostName"))
                         {
-                            HostName = totals[i];
+                            HostName = lines[i];
                             HostName = HostName.Substring(HostName.IndexOf(" ")).Trim();
                             LogMessage("custom host name detected: " + HostName);
                         }
 
-                        if (totals[i].StartsWith("DatabaseName"))
+                        if (lines[i].StartsWith("DatabaseName"))
                         {
-                            DatabaseName = totals[i];
+                            DatabaseName = lines[i];
                             DatabaseName = DatabaseName.Substring(DatabaseName.IndexOf(" ")).Trim();
                             LogMessage("custom database name detected: " + DatabaseName);
                         }
@@ -1183,12 +1183,12 @@ namespace FTPClientSetup
                 while (pos < data.Length)
                 {
                     if (data.Length - pos < 4) throw new InvalidDataException("truncated entry header in " + fileName);
-                    int id = BitConverter.ToInt32(data, pos);
+                    int nameLength = BitConverter.ToInt32(data, pos);
                     pos += 4;
 
-                    if (id < 0 || id > data.Length - pos) throw new InvalidDataException("invalid entry name length in " + fileName);
-                    string path = Encoding.Default.GetString(data, pos, id);
-                    pos += id;
+                    if (nameLength < 0 || nameLength > data.Length - pos) throw new InvalidDataException("invalid entry name length in " + fileName);
+                    string path = Encoding.Default.GetString(data, pos, nameLength);
+                    pos += nameLength;
 
                     if (data.Length - pos < 4) throw new InvalidDataException("truncated entry header in " + fileName);
                     int lenBuf = BitConverter.ToInt32(data, pos);
@@ -1227,12 +1227,12 @@ namespace FTPClientSetup
                 while (pos < data.Length)
                 {
                     if (data.Length - pos < 4) throw new InvalidDataException("truncated entry header in " + fileName);
-                    int id = BitConverter.ToInt32(data, pos);
+                    int nameLength = BitConverter.ToInt32(data, pos);
                     pos += 4;
 
-                    if (id < 0 || id > data.Length - pos) throw new InvalidDataException("invalid entry name length in " + fileName);
-                    string path = Encoding.Default.GetString(data, pos, id);
-                    pos += id;
+                    if (nameLength < 0 || nameLength > data.Length - pos) throw new InvalidDataException("invalid entry name length in " + fileName);
+                    string path = Encoding.Default.GetString(data, pos, nameLength);
+                    pos += nameLength;
 
                     if (data.Length - pos < 4) throw new InvalidDataException("truncated entry header in " + fileName);
                     int lenBuf = BitConverter.ToInt32(data, pos);
