@@ -1146,12 +1146,11 @@ namespace FTPClientSetup
                 p.StartInfo.RedirectStandardOutput = true;
                 p.Start();
 
-                System.Threading.Tasks.Task<string> error = p.StandardError.ReadToEndAsync();
-                string standardOutput = p.StandardOutput.ReadToEnd();
-                string output = error.Result;
+                System.Threading.Tasks.Task<string> standardOutput = p.StandardOutput.ReadToEndAsync();
+                string output = p.StandardError.ReadToEnd();
                 if (output != null && output.Length > 0) LogError(output);
 
-                output = standardOutput;
+                output = standardOutput.Result;
                 if (output != null && output.Length > 0) LogMessage(output);
 
                 p.WaitForExit();
